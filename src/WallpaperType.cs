@@ -1,0 +1,20 @@
+namespace DesktopMediaPlayer
+{
+    /// <summary>
+    /// Kinds of content a wallpaper can show.
+    /// </summary>
+    public enum WallpaperType
+    {
+        Video,
+        Image,
+        Gif,
+        Web,
+        SystemInfo,
+        Weather,
+        Flyer,
+        Ime,
+        News,
+        Calendar,
+        Memo
+    }
+}
