@@ -221,6 +221,9 @@ namespace DesktopMediaPlayer
     {
         private static readonly HttpClient Http;
 
+        private static readonly string GsiBase = WeatherService.BaseAddress("GsiBaseAddress", "https://msearch.gsi.go.jp/");
+        private static readonly string OverpassBase = WeatherService.BaseAddress("OverpassBaseAddress", "https://overpass-api.de/");
+
         static StoreService()
         {
             Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
@@ -238,7 +241,7 @@ namespace DesktopMediaPlayer
             string digits = new string((postalCode ?? "").Where(char.IsDigit).ToArray());
             if (digits.Length != 7) throw new ArgumentException("郵便番号は7桁で指定してください");
             var araia = JObject.Parse(await Http.GetStringAsync(
-                "https://zipcloud.ibsnet.co.jp/api/search?zipcode=" + digits));
+                WeatherService.ZipcloudBase + "api/search?zipcode=" + digits));
             var results = araia["results"] as JArray;
             if (results == null || results.Count == 0)
                 throw new Exception("郵便番号に該当する住所が見つかりませんでした");
@@ -253,7 +256,7 @@ namespace DesktopMediaPlayer
         // 住所 → 座標 (国土地理院の住所検索API  msearch.gsi.go.jp/address-search/AddressSearch?q=)。
         static async Task<(double Lat, double Lon)> GeocodeAsync(string address)
         {
-            string url = "https://msearch.gsi.go.jp/address-search/AddressSearch?q=" + Uri.EscapeDataString(address);
+            string url = GsiBase + "address-search/AddressSearch?q=" + Uri.EscapeDataString(address);
             JArray arr = JArray.Parse(await Http.GetStringAsync(url));
             if (arr.Count == 0) throw new Exception("「" + address + "」の位置情報が見つかりませんでした");
             JArray c = arr[0]["geometry"]?["coordinates"] as JArray;
@@ -281,7 +284,7 @@ namespace DesktopMediaPlayer
                     $"node[\"shop\"=\"hardware\"](around:{radius},{center});" +
                     ");out body;";
                 var content = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("data", query) });
-                var resp = await Http.PostAsync("https://overpass-api.de/api/interpreter", content);
+                var resp = await Http.PostAsync(OverpassBase + "api/interpreter", content);
                 resp.EnsureSuccessStatusCode();
                 JObject json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 // A response with no elements array is treated as zero stores rather than an

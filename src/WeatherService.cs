@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -40,6 +41,13 @@ namespace DesktopMediaPlayer
     {
         private static readonly HttpClient Http;
 
+        // Base addresses of the web services, from the appSettings of App.config; today's public
+        // hosts when a key is absent.
+        internal static readonly string ZipcloudBase = BaseAddress("ZipcloudBaseAddress", "https://zipcloud.ibsnet.co.jp/");
+        private static readonly string JmaBase = BaseAddress("JmaBaseAddress", "https://www.jma.go.jp/");
+
+        internal static string BaseAddress(string key, string fallback) => ConfigurationManager.AppSettings[key] ?? fallback;
+
         // 都道府県名 → 気象庁オフィスコード（area.json の offices から作る）
         private static Dictionary<string, string> _prefectureToAreaCode;
 
@@ -69,7 +77,7 @@ namespace DesktopMediaPlayer
                 throw new ArgumentException("郵便番号は7桁で指定してください");
             }
 
-            var url = "https://zipcloud.ibsnet.co.jp/api/search?zipcode=" + digits;
+            var url = ZipcloudBase + "api/search?zipcode=" + digits;
             var json = await Http.GetStringAsync(url);
             var root = JObject.Parse(json);
             var results = root["results"] as JArray;
@@ -92,7 +100,7 @@ namespace DesktopMediaPlayer
             // 都道府県名 → オフィスコード
             if (_prefectureToAreaCode == null || _class10sByOffice == null)
             {
-                var areaJson = await Http.GetStringAsync("https://www.jma.go.jp/bosai/common/const/area.json");
+                var areaJson = await Http.GetStringAsync(JmaBase + "bosai/common/const/area.json");
                 var areaRoot = JObject.Parse(areaJson);
                 var offices = areaRoot["offices"] as JObject;
                 var map = new Dictionary<string, string>();
@@ -261,14 +269,14 @@ namespace DesktopMediaPlayer
             }
             try
             {
-                var latestTxt = await Http.GetStringAsync("https://www.jma.go.jp/bosai/amedas/data/latest_time.txt");
-                // The latest-time text carries an offset; it is converted to UTC before
-                // formatting, so the key matches the UTC-based file names of the map files. A time
-                // with a +09:00 offset at 10:00 local becomes a key ending in 010000.
-                var latest = DateTimeOffset.Parse(latestTxt.Trim()).ToUniversalTime();
+                var latestTxt = await Http.GetStringAsync(JmaBase + "bosai/amedas/data/latest_time.txt");
+                // The map files are named by the JST clock time that the latest-time text gives, so
+                // the key is formatted from that time as it stands: 10:00+09:00 gives a key ending
+                // in 100000.
+                var latest = DateTimeOffset.Parse(latestTxt.Trim());
                 var key = latest.ToString("yyyyMMddHHmmss");
 
-                var mapJson = await Http.GetStringAsync("https://www.jma.go.jp/bosai/amedas/data/map/" + key + ".json");
+                var mapJson = await Http.GetStringAsync(JmaBase + "bosai/amedas/data/map/" + key + ".json");
                 var tempArr = JObject.Parse(mapJson)[station]?["temp"] as JArray;
                 if (tempArr == null || tempArr.Count == 0)
                 {
@@ -299,7 +307,7 @@ namespace DesktopMediaPlayer
             string displayAreaName,
             string amedasPrefectureName)
         {
-            var forecastUrl = "https://www.jma.go.jp/bosai/forecast/data/forecast/" + officeCode + ".json";
+            var forecastUrl = JmaBase + "bosai/forecast/data/forecast/" + officeCode + ".json";
             var json = await Http.GetStringAsync(forecastUrl);
             var arr = JArray.Parse(json);
 

@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -24,11 +23,6 @@ namespace WebServicesStandIn
         public int Port { get; }
         public string BaseAddress => "http://127.0.0.1:" + Port + "/";
 
-        // The clock used for the AMeDAS latest time and map key; tests may replace it.
-        public Func<DateTime> UtcNow { get; set; } = () => DateTime.UtcNow;
-
-        public static StandInServer Start(int port) => new StandInServer(port);
-
         // Starts listening on 127.0.0.1:port and serves on a background thread.
         public StandInServer(int port)
         {
@@ -39,16 +33,6 @@ namespace WebServicesStandIn
             _thread.Start();
         }
 
-        // A port that was free a moment ago, for tests that need one.
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         public void Dispose()
         {
             try { _listener.Stop(); _listener.Close(); } catch (ObjectDisposedException) { }
@@ -57,7 +41,7 @@ namespace WebServicesStandIn
         public static int Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 8089;
-            using (var server = Start(port))
+            using (var server = new StandInServer(port))
             {
                 Console.WriteLine("Web services stand-in listening on " + server.BaseAddress);
                 if (Console.IsInputRedirected) Thread.Sleep(Timeout.Infinite);
@@ -138,9 +122,9 @@ namespace WebServicesStandIn
         }
 
         // JST clock time, whatever the machine's zone.
-        private DateTime Jst() => DateTime.SpecifyKind(UtcNow().ToUniversalTime().AddHours(9), DateTimeKind.Unspecified);
+        private static DateTime Jst() => DateTime.SpecifyKind(DateTime.UtcNow.AddHours(9), DateTimeKind.Unspecified);
 
-        private DateTime LatestAmedasTime()
+        private static DateTime LatestAmedasTime()
         {
             var t = Jst();
             return new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute / 10 * 10, 0);
@@ -213,7 +197,7 @@ namespace WebServicesStandIn
 
         private static double D(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
-        public static double HaversineMeters(double lat1, double lon1, double lat2, double lon2)
+        private static double HaversineMeters(double lat1, double lon1, double lat2, double lon2)
         {
             const double R = 6371000.0;
             double dLat = (lat2 - lat1) * Math.PI / 180.0, dLon = (lon2 - lon1) * Math.PI / 180.0;
