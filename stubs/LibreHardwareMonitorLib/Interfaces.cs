@@ -6,11 +6,9 @@ namespace LibreHardwareMonitor.Hardware
         Motherboard,
         SuperIO,
         Cpu,
-        Memory,
         GpuNvidia,
         GpuAmd,
         GpuIntel,
-        Storage,
         Network
     }
 

@@ -8,7 +8,10 @@ namespace DesktopMediaPlayer.Tests
     /// <summary>Weather and Flyer cells against the web services stand-in that App.config points at.</summary>
     public class WeatherAndStoreCellTests
     {
-        static readonly StandInServer Services = new StandInServer(18089);
+        // A field initializer alone may never run, since no test reads the field: the static
+        // constructor starts the stand-in before the first test of this class, on the port that
+        // App.config names. Its listener thread keeps it alive for the test run.
+        static WeatherAndStoreCellTests() => new StandInServer(18089);
 
         static WallpaperForm Show(string postalCode, params WallpaperType[] types) =>
             Ui.ShowWallpaper(4, null, () => postalCode, types.Select(t => new WallpaperCell { Type = t }).ToArray());
