@@ -84,13 +84,6 @@ namespace DesktopMediaPlayer
             // is laid out last and takes only the space left by the Top and Bottom bars.
             Controls.Add(_eventListPanel);
 
-            // Each Top bar added later sits below the earlier ones, so this order is the
-            // top-to-bottom visual order.
-            Controls.Add(BuildHeaderBar());   // Top [1]
-            Controls.Add(BuildNavBar());       // Top [2]
-            Controls.Add(BuildWeekdayRow());   // Top [3]
-            Controls.Add(BuildDayGrid());      // Top [4]
-
             _selectedDateLabel = new Label
             {
                 Dock = DockStyle.Top,
@@ -100,7 +93,13 @@ namespace DesktopMediaPlayer
                 TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(_s(10), 0, 0, 0)
             };
-            Controls.Add(_selectedDateLabel);
+            // The Top bar added last is docked first and sits highest, so they are added from the
+            // bottom up: this order is the bottom-to-top visual order.
+            Controls.Add(_selectedDateLabel); // Top [5]
+            Controls.Add(BuildDayGrid());      // Top [4]
+            Controls.Add(BuildWeekdayRow());   // Top [3]
+            Controls.Add(BuildNavBar());       // Top [2]
+            Controls.Add(BuildHeaderBar());   // Top [1]
             Controls.Add(BuildBottomBar());
 
             // The store is static and outlives the popup; the handler is removed on close so a

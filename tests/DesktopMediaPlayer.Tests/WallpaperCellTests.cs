@@ -229,6 +229,32 @@ namespace DesktopMediaPlayer.Tests
         }
 
         [Fact]
+        public void CalendarPopupStandsHeaderMonthWeekdaysDaysDateAndListTopDown()
+        {
+            var popup = Ui.Run(() =>
+            {
+                var shown = new CalendarPopup();
+                shown.ShowAt(Screen.PrimaryScreen.WorkingArea.Location);
+                return shown;
+            });
+            try
+            {
+                int[] tops = Ui.Run(() => new Control[]
+                {
+                    Ui.AllControls(popup).Single(c => c.Text == "カレンダー").Parent,
+                    Ui.Field<Label>(popup, "_monthLabel").Parent,
+                    Ui.AllControls(popup).Single(c => c.Text == "日").Parent,
+                    Ui.Field<Button[]>(popup, "_dayButtons")[0].Parent,
+                    Ui.Field<Label>(popup, "_selectedDateLabel"),
+                    Ui.Field<FlowLayoutPanel>(popup, "_eventListPanel"),
+                }.Select(c => c.Top).ToArray());
+                Assert.Equal(0, tops[0]);
+                Assert.Equal(tops.Distinct().OrderBy(t => t), tops);
+            }
+            finally { Ui.Run(() => popup.Close()); }
+        }
+
+        [Fact]
         public void MemoCellShowsStoreAndSavesEditedSlot()
         {
             MemoStore.SetSlot(0, "牛乳を買う");
