@@ -271,6 +271,12 @@ internal sealed class CalendarPanel : Panel
 
     protected override void Dispose(bool disposing)
     {
+        // Labels do not own the fonts they are given, so the five fonts BuildLayout made are
+        // released after the labels.
+        Font[] fonts = disposing
+            ? new[] { _headerLabel.Font, _weekdayLabels[0].Font, _dayLabels[0].Font, _scheduleHeaderLabel.Font, _scheduleRowLabels[0].Font }
+            : new Font[0];
         base.Dispose(disposing);
+        foreach (Font font in fonts) font.Dispose();
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace DesktopMediaPlayer
@@ -430,12 +431,18 @@ namespace DesktopMediaPlayer
         private void RefreshEventList()
         {
             _eventListPanel.SuspendLayout();
-            // Clear removes the old buttons without disposing them.
+            // Clear removes the old rows without disposing them, so each row and the font made for
+            // it are disposed here.
+            var oldRows = new List<Control>(_eventListPanel.Controls.Cast<Control>());
             _eventListPanel.Controls.Clear();
+            foreach (Control row in oldRows) { Font font = row.Font; row.Dispose(); font.Dispose(); }
             // Leaves room for the panel padding and the vertical scroll bar so rows do not force a
             // horizontal scroll.
             int innerWidth = PopupWidth - _s(40);
             var items = CalendarStore.ForDate(_selectedDate);
+            // A selection that is not in the list shown, after another day is picked or the event
+            // is gone, is cleared so delete cannot remove an appointment the user no longer sees.
+            if (!items.Exists(ev => ev.Id == _selectedEventId)) _selectedEventId = null;
             if (items.Count == 0)
             {
                 var none = new Label
@@ -453,8 +460,8 @@ namespace DesktopMediaPlayer
             {
                 foreach (var ev in items)
                 {
-                    // The selection is kept by id, so it survives a rebuild of the list and is
-                    // cleared only by delete.
+                    // The selection is kept by id, so it survives a rebuild of the list for the
+                    // same day.
                     bool selected = ev.Id == _selectedEventId;
                     var btn = new Button
                     {

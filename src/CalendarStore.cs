@@ -40,10 +40,11 @@ namespace DesktopMediaPlayer
         {
             get
             {
-                // Loaded lazily on first access; a missing, empty or unreadable file gives an
-                // empty list, so callers never see null.
+                // Loaded lazily on first access; a missing or empty file gives an empty list. An
+                // unreadable file is read again on the next access and an empty list is given
+                // meanwhile, so callers never see null.
                 if (_events == null) Load();
-                return _events;
+                return _events ?? new List<CalendarEvent>();
             }
         }
 
@@ -59,14 +60,15 @@ namespace DesktopMediaPlayer
             catch (Exception ex)
             {
                 Logger.Log("CalendarStore load failed: " + ex.Message);
-                // A failed load leaves an empty list, and the next Save overwrites the bad file
-                // with it.
-                _events = new List<CalendarEvent>();
+                // A failed load leaves _events null, so the file is not overwritten by Save and is
+                // read again on the next access.
             }
         }
 
         private static void Save()
         {
+            // Nothing was loaded from a file that could not be read, so it is kept as it stands.
+            if (_events == null) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));

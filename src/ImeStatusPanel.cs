@@ -71,8 +71,12 @@ namespace DesktopMediaPlayer
             _charLabel.ForeColor = fg;
             _charLabel.Text = mode;
             // The font is refitted on every call because the glyphs differ in width; "ｶﾅ" is two
-            // characters and needs a smaller size than "あ".
-            _charLabel.Font = FitGlyphFont(mode, _charLabel.Width, _charLabel.Height);
+            // characters and needs a smaller size than "あ". The label keeps its font when the new
+            // one is equal, so whichever of the two it does not hold is released.
+            Font previous = _charLabel.Font;
+            Font fitted = FitGlyphFont(mode, _charLabel.Width, _charLabel.Height);
+            _charLabel.Font = fitted;
+            (_charLabel.Font == fitted ? previous : fitted).Dispose();
         }
 
         /// <summary>

@@ -81,7 +81,13 @@ namespace DesktopMediaPlayer
                 lbl.ForeColor = empty
                     ? Color.FromArgb(120, 124, 130)
                     : Color.White;
-                lbl.Font = empty ? new Font("メイリオ", 5.5f) : FitFontWrapped("メイリオ", r.Width - SlotInset * 2, r.Height - SlotInset * 2, text, 11f);
+                Font previous = lbl.Font;
+                Font fitted = empty ? new Font("メイリオ", 5.5f) : FitFontWrapped("メイリオ", r.Width - SlotInset * 2, r.Height - SlotInset * 2, text, 11f);
+                lbl.Font = fitted;
+                // The label keeps its font when the new one is equal, so whichever of the two it
+                // does not hold is released, but never the font it first inherits from this panel.
+                Font unused = lbl.Font == fitted ? previous : fitted;
+                if (unused != Font) unused.Dispose();
             }
         }
 

@@ -219,9 +219,9 @@ namespace DesktopMediaPlayer
                 return;
             }
 
-            // Old labels are removed from the viewport but not disposed, so each rebuild drops the
-            // previous set.
-            foreach (Label l in _rowLabels) _viewport.Controls.Remove(l);
+            // Old labels are removed from the viewport and disposed, so a rebuild releases the
+            // previous set; they share _rowFont, which stays.
+            foreach (Label l in _rowLabels) { _viewport.Controls.Remove(l); l.Dispose(); }
             _rowLabels = new Label[total];
             _rowItems = new NewsItem[total];
             for (int i = 0; i < total; i++)

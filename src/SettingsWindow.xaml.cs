@@ -189,6 +189,8 @@ namespace DesktopMediaPlayer
                 // This set of types that need no source is repeated in the initial check below and
                 // twice in BtnApply_Click; all four must list the same types.
                 bool needsSource = t != WallpaperType.SystemInfo && t != WallpaperType.Weather && t != WallpaperType.Flyer && t != WallpaperType.Ime && t != WallpaperType.Calendar && t != WallpaperType.Memo;
+                // A disabled box holds the explanatory text of a no-source type, not a source.
+                if (needsSource && !sourceBox.IsEnabled) sourceBox.Text = "";
                 sourceBox.IsEnabled = needsSource;
                 browseBtn.IsEnabled = needsSource;
                 sourceBox.Text = needsSource ? sourceBox.Text : t switch

@@ -110,6 +110,12 @@ namespace DesktopMediaPlayer
             // Any loss of focus closes the popup, including the browser taking focus after a link
             // opens.
             Deactivate += (_, _) => Close();
+            // Neither the buttons nor the label own their bitmaps or font, so they go with the popup.
+            Disposed += (_, _) =>
+            {
+                titleLabel.Font.Dispose();
+                foreach (Control row in layout.Controls) row.BackgroundImage.Dispose();
+            };
         }
 
         private static Bitmap RenderRowBitmap(Color backColor, string text, int width, int height)

@@ -333,6 +333,9 @@ namespace DesktopMediaPlayer
 
         protected override void Dispose(bool disposing)
         {
+            // Labels do not own the fonts they are given, so the header and body fonts that every
+            // section shares are released after the labels.
+            Font[] fonts = disposing ? new[] { _cpuHeader.Font, _cpuText.Font } : new Font[0];
             if (disposing)
             {
                 // The timer is disposed before the monitor so that no tick can call RefreshStats
@@ -341,6 +344,7 @@ namespace DesktopMediaPlayer
                 _monitor?.Dispose();
             }
             base.Dispose(disposing);
+            foreach (Font font in fonts) font.Dispose();
         }
     }
 

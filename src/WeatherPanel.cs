@@ -102,7 +102,7 @@ namespace DesktopMediaPlayer
 
             int textX = pad + iconSide + Clamp(width / 50, 8, 20);
             // This equals contentWidth minus iconSide minus the gap between the icon and the text.
-            int textW = contentWidth - iconSide - (textX - pad);
+            int textW = contentWidth - (textX - pad);
 
             var weatherFont = FitFontWrapped("メイリオ", FontStyle.Regular, textW, weatherH, "くもり時々晴れ一時雨  32°", 22f);
             _weatherLabel = new Label
@@ -350,7 +350,13 @@ namespace DesktopMediaPlayer
 
         protected override void Dispose(bool disposing)
         {
+            // Labels do not own the fonts they are given, so the six fonts BuildLayout made are
+            // released after the labels.
+            Font[] fonts = disposing
+                ? new[] { _headerLabel.Font, _areaLabel.Font, _weatherLabel.Font, _tempLabel.Font, _dayLabels[0].Font, _dayTempLabels[0].Font }
+                : new Font[0];
             base.Dispose(disposing);
+            foreach (Font font in fonts) font.Dispose();
         }
     }
 }

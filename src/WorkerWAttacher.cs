@@ -6,7 +6,8 @@ namespace DesktopMediaPlayer
     /// <summary>
     /// Attaches a window to the desktop: sends 0x052C to Progman, enumerates
     /// top-level windows to find the one that contains SHELLDLL_DefView and the
-    /// WorkerW that follows it, then parents our hwnd to Progman.
+    /// WorkerW that follows it, then parents our hwnd to Progman on the raised layout and to
+    /// that WorkerW otherwise.
     /// </summary>
     internal static class WorkerWAttacher
     {
@@ -93,8 +94,9 @@ namespace DesktopMediaPlayer
                 Win32.SetLayeredWindowAttributes(hwnd, 0, 255, 0x2);   // LWA_ALPHA
             }
 
-            // Step 2: parent our window into Progman.
-            Win32.SetParent(hwnd, info.Progman);
+            // Step 2: parent our window into Progman on the raised layout; otherwise the WorkerW
+            // found behind the icons covers Progman, so our window goes into that WorkerW.
+            Win32.SetParent(hwnd, info.IsRaisedDesktopWithLayeredShellView ? info.Progman : info.WorkerW);
 
             // Step 3: pin Z-order right after parenting
             if (info.IsRaisedDesktopWithLayeredShellView)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -186,6 +187,12 @@ namespace DesktopMediaPlayer.Tests
 
                 Ui.Run(() => cell.NotifyMouseLeave());
                 Ui.WaitFor(() => Ui.Field<double>(news, "_scrollY") != scroll);
+
+                // The ten-minute refresh, when due, rebuilds the rows and releases the old ones.
+                Label[] before = Ui.Field<Label[]>(news, "_rowLabels");
+                Ui.Run(() => typeof(NewsPanel).GetField("_lastFetchAttempt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(news, DateTime.MinValue));
+                Ui.WaitFor(() => Ui.Field<Label[]>(news, "_rowLabels") != before);
+                Assert.All(before, l => Assert.True(l.IsDisposed));
             }
             finally
             {
@@ -252,6 +259,67 @@ namespace DesktopMediaPlayer.Tests
                 Assert.Equal(tops.Distinct().OrderBy(t => t), tops);
             }
             finally { Ui.Run(() => popup.Close()); }
+        }
+
+        [Fact]
+        public void CalendarPopupDeletesOnlyTheSelectedAppointmentOfTheShownDay()
+        {
+            CalendarStore.Add(DateTime.Today, new TimeSpan(21, 0, 0), "ジム");
+            var popup = Ui.Run(() =>
+            {
+                var shown = new CalendarPopup();
+                shown.ShowAt(Screen.PrimaryScreen.WorkingArea.Location);
+                return shown;
+            });
+            try
+            {
+                Button Delete() => Ui.AllControls(popup).OfType<Button>().Single(b => b.Text == "削除");
+                Control[] Rows() => Ui.Field<FlowLayoutPanel>(popup, "_eventListPanel").Controls.Cast<Control>().ToArray();
+                Ui.Run(() => ((Button)Rows().Single(r => r.Text.EndsWith("ジム"))).PerformClick());
+                Control[] todayRows = Ui.Run(Rows);
+
+                // Another day shows its own list; the appointment picked on today is no longer
+                // selected, and the rows of today's list are released.
+                Ui.Run(() => Ui.Field<Button[]>(popup, "_dayButtons").First(b => (DateTime)b.Tag != DateTime.Today).PerformClick());
+                Assert.All(todayRows, r => Assert.True(r.IsDisposed));
+                Ui.Run(() => Delete().PerformClick());
+                Assert.Contains(CalendarStore.ForDate(DateTime.Today), e => e.Text == "ジム");
+
+                Ui.Run(() => Ui.AllControls(popup).OfType<Button>().Single(b => b.Text == "今日").PerformClick());
+                Ui.Run(() => ((Button)Rows().Single(r => r.Text.EndsWith("ジム"))).PerformClick());
+                Ui.Run(() => Delete().PerformClick());
+                Assert.DoesNotContain(CalendarStore.ForDate(DateTime.Today), e => e.Text == "ジム");
+            }
+            finally { Ui.Run(() => popup.Close()); }
+        }
+
+        [Fact]
+        public void CalendarStoreKeepsAFileItCannotReadAndReadsItAgain()
+        {
+            var events = typeof(CalendarStore).GetField("_events", BindingFlags.NonPublic | BindingFlags.Static);
+            string file = Path.Combine(TestFolders.DataDir, "calendar.json");
+            var date = new DateTime(2020, 2, 3);
+            CalendarStore.Add(date, new TimeSpan(9, 0, 0), "検診");
+            string saved = File.ReadAllText(file);
+            try
+            {
+                // A file with a slip in it, read when the program starts: adding an event must not
+                // overwrite it with only that event.
+                string broken = saved.Replace("\"Text\":", "\"Text\"");
+                File.WriteAllText(file, broken);
+                events.SetValue(null, null);
+                CalendarStore.Add(date, new TimeSpan(10, 0, 0), "再検査");
+                Assert.Equal(broken, File.ReadAllText(file));
+
+                // Once the file reads again, its events are back.
+                File.WriteAllText(file, saved);
+                Assert.Equal(new[] { "検診" }, CalendarStore.ForDate(date).Select(e => e.Text));
+            }
+            finally
+            {
+                File.WriteAllText(file, saved);
+                events.SetValue(null, null);
+            }
         }
 
         [Fact]

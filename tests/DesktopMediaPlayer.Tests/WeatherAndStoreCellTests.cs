@@ -29,6 +29,8 @@ namespace DesktopMediaPlayer.Tests
                 var panel = Ui.Content<WeatherPanel>(form, 0);
                 Ui.WaitFor(() => Ui.Field<Label>(panel, "_areaLabel").Text == area);
                 Assert.Equal(weather, Text(panel, "_weatherLabel"));
+                // The weather text beside the icon runs to the same right edge as the rows below it.
+                Assert.Equal(Ui.Run(() => Ui.Field<Label>(panel, "_tempLabel").Right), Ui.Run(() => Ui.Field<Label>(panel, "_weatherLabel").Right));
                 Assert.Equal(temps, Text(panel, "_tempLabel"));
                 Assert.Equal(new[] { "今日", "明日", "明後日" }, Ui.Run(() => Ui.Field<Label[]>(panel, "_dayLabels").Select(l => l.Text).ToArray()));
                 Assert.Equal(tomorrow, Ui.Run(() => Ui.Field<Label[]>(panel, "_dayTempLabels")[1].Text));
