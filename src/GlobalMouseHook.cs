@@ -73,7 +73,7 @@ namespace DesktopMediaPlayer
 
         /// <summary>
         /// 指定された ShellDLL_DefView ウィンドウからデスクトップアイコン用 ListView を探して保持します。
-        /// 呼び出し元は ArrangeToDesktop() で Progman直下 / WorkerW 配下を探し、ここに渡してください。
+        /// 呼び出し元は WorkerWAttacher.Discover() で Progman直下 / WorkerW 配下を探し、ここに渡してください。
         /// </summary>
         public static void SetDesktopShellView(IntPtr shellDllDefView)
         {

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.Windows.Media;
 using WpfButton = System.Windows.Controls.Button;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfLabel = System.Windows.Controls.TextBlock;
+using WpfTextBlock = System.Windows.Controls.TextBlock;
 
 namespace DesktopMediaPlayer
 {
@@ -54,7 +54,7 @@ namespace DesktopMediaPlayer
 
             var stack = new StackPanel();
 
-            var header = new WpfLabel
+            var header = new WpfTextBlock
             {
                 Text = $"{screen.DeviceName} ({screen.Bounds.Width}x{screen.Bounds.Height}){(screen.Primary ? "  [メイン]" : "")}",
                 Foreground = Brushes.White,
@@ -64,7 +64,7 @@ namespace DesktopMediaPlayer
             stack.Children.Add(header);
 
             var splitRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
-            splitRow.Children.Add(new WpfLabel { Text = "分割", Foreground = Brushes.White, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
+            splitRow.Children.Add(new WpfTextBlock { Text = "分割", Foreground = Brushes.White, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
             var splitCombo = new System.Windows.Controls.ComboBox { Width = 110 };
             splitCombo.Items.Add("分割なし");
             splitCombo.Items.Add("2分割");
@@ -153,7 +153,7 @@ namespace DesktopMediaPlayer
 
             if (splitCount > 1)
             {
-                rowPanel.Children.Add(new WpfLabel
+                rowPanel.Children.Add(new WpfTextBlock
                 {
                     Text = $"壁絵{index + 1}",
                     Foreground = new SolidColorBrush(Color.FromRgb(170, 190, 220)),
@@ -303,7 +303,7 @@ namespace DesktopMediaPlayer
             }
 
             var stack = new StackPanel { Margin = new Thickness(12) };
-            stack.Children.Add(new WpfLabel
+            stack.Children.Add(new WpfTextBlock
             {
                 Text = prompt,
                 Foreground = Brushes.White,

@@ -240,9 +240,9 @@ namespace DesktopMediaPlayer
             // other than exactly seven digits throws before any request is sent.
             string digits = new string((postalCode ?? "").Where(char.IsDigit).ToArray());
             if (digits.Length != 7) throw new ArgumentException("郵便番号は7桁で指定してください");
-            var araia = JObject.Parse(await Http.GetStringAsync(
+            var json = JObject.Parse(await Http.GetStringAsync(
                 WeatherService.ZipcloudBase + "api/search?zipcode=" + digits));
-            var results = araia["results"] as JArray;
+            var results = json["results"] as JArray;
             if (results == null || results.Count == 0)
                 throw new Exception("郵便番号に該当する住所が見つかりませんでした");
             // Only the first match is used when a postal code maps to several town areas.

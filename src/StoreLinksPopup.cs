@@ -10,7 +10,7 @@ namespace DesktopMediaPlayer
     // 周辺店舗の一覧ポップアップ。各店舗へのリンクを縦一列のボタンで並べる。
     internal sealed class StoreLinksPopup : Form
     {
-        private const int Width_ = 360;
+        private const int PopupWidth = 360;
         private const int RowHeight = 48;
         private const int HeaderHeight = 32;
         /// <summary>
@@ -40,7 +40,7 @@ namespace DesktopMediaPlayer
             int rows = stores.Count;
             // Example: 5 stores give 32 + 5*48 + 8 = 280 px. With no stores the popup is 40 px and
             // the row loop never divides by zero.
-            Size = new Size(Width_, HeaderHeight + rows * RowHeight + 8);
+            Size = new Size(PopupWidth, HeaderHeight + rows * RowHeight + 8);
 
             // 各ボタンの背景画像はGDI+で先に描いて画像として渡す。
             var titleLabel = new Label
@@ -78,7 +78,7 @@ namespace DesktopMediaPlayer
                 {
                     Dock = DockStyle.Fill,
                     BackColor = backColor,
-                    BackgroundImage = RenderRowBitmap(backColor, label, Width_, RowHeight),
+                    BackgroundImage = RenderRowBitmap(backColor, label, PopupWidth, RowHeight),
                     BackgroundImageLayout = ImageLayout.Stretch,
                     FlatStyle = FlatStyle.Flat,
                     Margin = new Padding(0),

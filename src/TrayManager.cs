@@ -69,13 +69,13 @@ namespace DesktopMediaPlayer
 
         public void OpenSettings()
         {
-            var gallery = new SettingsWindow(_settings, ApplyOne)
+            var settingsWindow = new SettingsWindow(_settings, ApplyOne)
             {
                 // 壁紙一覧ウィンドウが他の通常ウィンドウの背面に回るのを防ぐため、常に最前面扱いにする
                 Topmost = true
             };
-            // Blocks until the gallery closes. ApplyOne is handed to the gallery as its callback.
-            gallery.ShowDialog();
+            // Blocks until the settings window closes. ApplyOne is handed to it as its callback.
+            settingsWindow.ShowDialog();
         }
 
         // 一覧から選んだ壁紙を、対応する 1 モニター分だけ反映する。未設定なら黒のままにする。

@@ -146,9 +146,9 @@ namespace DesktopMediaPlayer
             int iconAreaH = Math.Max((int)(height * 0.5f), 1);
             int tempRowH = Math.Max(height - dayLabelH - iconAreaH, 1);
 
-            var sampleDay = FitFontSingleLine("メイリオ", FontStyle.Bold, colW, dayLabelH, "明後日", 14f);
+            var dayFont = FitFontSingleLine("メイリオ", FontStyle.Bold, colW, dayLabelH, "明後日", 14f);
             // The labels share these Font instances rather than getting copies.
-            var sampleSmall = FitFontSingleLine("Consolas", FontStyle.Regular, colW, tempRowH, "00°/00°", 15f);
+            var dayTempFont = FitFontSingleLine("Consolas", FontStyle.Regular, colW, tempRowH, "00°/00°", 15f);
 
             int iconSide = Math.Min(iconAreaH, Math.Min(colW - 8, 64));
 
@@ -164,7 +164,7 @@ namespace DesktopMediaPlayer
                     Location = new Point(cx, y),
                     Size = new Size(colW, dayLabelH),
                     ForeColor = Color.FromArgb(190, 200, 215),
-                    Font = sampleDay,
+                    Font = dayFont,
                     TextAlign = ContentAlignment.MiddleCenter
                 };
                 Controls.Add(_dayLabels[i]);
@@ -181,7 +181,7 @@ namespace DesktopMediaPlayer
                     Location = new Point(cx, y + dayLabelH + iconAreaH),
                     Size = new Size(colW, tempRowH),
                     ForeColor = Color.FromArgb(220, 200, 180),
-                    Font = sampleSmall,
+                    Font = dayTempFont,
                     TextAlign = ContentAlignment.MiddleCenter
                 };
                 Controls.Add(_dayTempLabels[i]);
@@ -209,12 +209,12 @@ namespace DesktopMediaPlayer
             try
             {
                 var (prefName, cityName) = await WeatherService.ResolveAddressAsync(postalCode);
-                var (areaCode, areaName, forecastCityCode) = await WeatherService.ResolveJmaAreaAsync(prefName, cityName);
+                var (officeCode, class10Code, areaName) = await WeatherService.ResolveJmaAreaAsync(prefName, cityName);
                 // Called before the forecast fetch, so the resolved area is reported even if that
                 // fetch then fails.
-                onAreaResolved?.Invoke(areaCode, forecastCityCode);
+                onAreaResolved?.Invoke(officeCode, areaName);
 
-                var snapshot = await WeatherService.FetchWeatherAsync(areaCode, areaName, forecastCityCode, prefName);
+                var snapshot = await WeatherService.FetchWeatherAsync(officeCode, class10Code, areaName, prefName);
                 // On failure the previous snapshot is kept, so stale weather stays on screen
                 // rather than being blanked.
                 _snapshot = snapshot;

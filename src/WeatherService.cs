@@ -95,7 +95,7 @@ namespace DesktopMediaPlayer
         // 都道府県名 + 市区町村名から、気象庁のオフィスコードと予報区コードを解決する。
         // 市区町村名が与えられた場合、気象庁の class10s（一次細分区域）の名前が
         // 市区町村名に含まれていれば、その区域を採用する。
-        public static async Task<(string AreaCode, string MatchedClass10, string PrefectureName)> ResolveJmaAreaAsync(string prefectureName, string cityName)
+        public static async Task<(string AreaCode, string MatchedClass10, string AreaName)> ResolveJmaAreaAsync(string prefectureName, string cityName)
         {
             // 都道府県名 → オフィスコード
             if (_prefectureToAreaCode == null || _class10sByOffice == null)
@@ -357,8 +357,8 @@ namespace DesktopMediaPlayer
             // 第1区分 = 週間予報の気温（tempsMin/tempsMax）。先頭エリアの値を使う。
             if (arr.Count > 1)
             {
-                var tomorrow = arr[1];
-                var tsWeek = tomorrow["timeSeries"] as JArray;
+                var weekly = arr[1];
+                var tsWeek = weekly["timeSeries"] as JArray;
                 if (tsWeek != null)
                 {
                     foreach (var ts in tsWeek)

@@ -29,28 +29,27 @@ namespace DesktopMediaPlayer
             info.Progman = Win32.FindWindow("Progman", null);
 
             // Detect "raised desktop" (Windows 11 24H2 style)
-            var prog = Win32.GetWindowLongPtr(info.Progman, -20);   // GWL_EXSTYLE
+            var progmanExStyle = Win32.GetWindowLongPtr(info.Progman, -20);   // GWL_EXSTYLE
             info.IsRaisedDesktopWithLayeredShellView =
-                (prog.ToInt64() & 0x00200000) != 0;   // WS_EX_NOREDIRECTIONBITMAP
+                (progmanExStyle.ToInt64() & 0x00200000) != 0;   // WS_EX_NOREDIRECTIONBITMAP
             Logger.Log($"Progman=0x{info.Progman.ToInt64():X} isRaisedDesktopWithLayeredShellView={info.IsRaisedDesktopWithLayeredShellView}");
 
             // Ask Shell to create a WorkerW as a sibling of the SHELLDLL_DefView parent
-            IntPtr result;
             Win32.SendMessageTimeout(
                 info.Progman, 0x052C,
-                new IntPtr(0xD), new IntPtr(0x1), 0, 1000, out result);
+                new IntPtr(0xD), new IntPtr(0x1), 0, 1000, out _);
 
             // The callback never stops early, so if several top-level windows hold
             // SHELLDLL_DefView, the last one enumerated wins.
             Win32.EnumWindows(delegate (IntPtr topHandle, IntPtr _)
             {
-                var p = Win32.FindWindowEx(topHandle, IntPtr.Zero, "SHELLDLL_DefView", null);
-                if (p != IntPtr.Zero)
+                var shellView = Win32.FindWindowEx(topHandle, IntPtr.Zero, "SHELLDLL_DefView", null);
+                if (shellView != IntPtr.Zero)
                 {
                     // Searches top-level windows after topHandle, so this is the WorkerW that
                     // follows the icon host in z-order.
                     info.WorkerW = Win32.FindWindowEx(IntPtr.Zero, topHandle, "WorkerW", null);
-                    info.ShellDllDefView = p;
+                    info.ShellDllDefView = shellView;
                 }
                 return true;
             }, IntPtr.Zero);
