@@ -32,9 +32,8 @@ namespace DesktopMediaPlayer
                 return "A";
             }
 
-            Win32.GUITHREADINFO threadInfo;
             uint tid = Win32.GetWindowThreadProcessId(hwnd, out _);
-            threadInfo = new Win32.GUITHREADINFO { cbSize = (uint)Marshal.SizeOf(typeof(Win32.GUITHREADINFO)) };
+            var threadInfo = new Win32.GUITHREADINFO { cbSize = (uint)Marshal.SizeOf(typeof(Win32.GUITHREADINFO)) };
             Win32.GetGUIThreadInfo(tid, ref threadInfo);
 
             // The focused control's IME state is preferred, then the active window's, then the
@@ -56,8 +55,7 @@ namespace DesktopMediaPlayer
             if (openStatus == IntPtr.Zero)
                 return "A";
 
-            IntPtr convRaw = Win32.SendMessage(imeWnd, WM_IME_CONTROL, Win32.IMC_GETCONVERSIONMODE, IntPtr.Zero);
-            int conv = convRaw.ToInt32();
+            int conv = Win32.SendMessage(imeWnd, WM_IME_CONTROL, Win32.IMC_GETCONVERSIONMODE, IntPtr.Zero).ToInt32();
             bool native = (conv & IME_CMODE_NATIVE) != 0;
             bool katakana = (conv & IME_CMODE_KATAKANA) != 0;
             bool fullshape = (conv & IME_CMODE_FULLSHAPE) != 0;

@@ -22,7 +22,7 @@ namespace DesktopMediaPlayer
         private static readonly TimeSpan RefreshInterval = TimeSpan.FromMinutes(10);
 
         private readonly int _bottomSafeMargin;   // space reserved below the content
-        private System.Drawing.Font _rowFont;     // uniform row font shared by placeholder and rows
+        private Font _rowFont;     // uniform row font shared by placeholder and rows
         private int _margin, _contentW, _rowH, _gap, _rowsH; // layout metrics shared with AdvanceScroll/PositionRows
 
         // Children
@@ -316,14 +316,14 @@ namespace DesktopMediaPlayer
         // Measures `sample` with Graphics.MeasureString starting at maxPt and
         // stepping down by 0.5pt until the measured height fits boxHeightPx AND
         // the measured width fits boxWidthPx. If nothing fits, 6pt is returned.
-        private static System.Drawing.Font FitFontSingleLine(string family, FontStyle style, int boxWidthPx, int boxHeightPx, string sample, float maxPt)
+        private static Font FitFontSingleLine(string family, FontStyle style, int boxWidthPx, int boxHeightPx, string sample, float maxPt)
         {
             using (var g = Graphics.FromHwnd(IntPtr.Zero))
             {
                 float chosen = maxPt;
                 for (; chosen >= 6f; chosen -= 0.5f)
                 {
-                    using (var trial = new System.Drawing.Font(family, chosen, style))
+                    using (var trial = new Font(family, chosen, style))
                     {
                         SizeF size = g.MeasureString(sample, trial);
                         // The 0.75 px slack stops MeasureString's fractional rounding from
@@ -337,7 +337,7 @@ namespace DesktopMediaPlayer
                 // If nothing fits, the loop ends at 5.5, and this raises the result back to the
                 // 6pt floor.
                 chosen = Math.Max(chosen, 6f);
-                return new System.Drawing.Font(family, chosen, style);
+                return new Font(family, chosen, style);
             }
         }
 

@@ -274,7 +274,7 @@ namespace DesktopMediaPlayer
             _cpuHeader.Text = "CPU: " + Truncate(s.CpuName, 30);
             // A missing load is recorded as 0 so the graph keeps advancing, while the text below
             // still shows N/A.
-            _cpuGraph.AddValue((float)(s.CpuLoadPercent ?? 0));
+            _cpuGraph.AddValue(s.CpuLoadPercent ?? 0);
             _cpuText.Text =
                 $"使用率  : {Fmt(s.CpuLoadPercent, "F0", "%")}\r\n" +
                 $"温度    : {(s.CpuTempC.HasValue ? Fmt(s.CpuTempC, "F0", " °C") : "N/A(要管理者権限)")}\r\n" +
@@ -282,7 +282,7 @@ namespace DesktopMediaPlayer
                 $"コア数  : {s.CpuCoreLoads.Count}";
 
             _gpuHeader.Text = "GPU: " + Truncate(s.GpuName, 30);
-            _gpuGraph.AddValue((float)(s.GpuLoadPercent ?? 0));
+            _gpuGraph.AddValue(s.GpuLoadPercent ?? 0);
             _gpuText.Text =
                 $"使用率  : {Fmt(s.GpuLoadPercent, "F0", "%")}\r\n" +
                 $"温度    : {Fmt(s.GpuTempC, "F0", " °C")}\r\n" +

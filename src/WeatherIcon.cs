@@ -61,15 +61,14 @@ namespace DesktopMediaPlayer
             // A sunny code never sets overcast, so the combined sun-and-cloud branch below cannot
             // run with the current flags.
             bool overcast = isCloudy || isRainy || isSnowy;
-            bool partialSun = isSunny;
 
-            if (partialSun && overcast)
+            if (isSunny && overcast)
             {
                 DrawSun(g, new PointF(center.X - size * 0.16f, center.Y - size * 0.14f), size * 0.34f);
                 // Drawn after the sun so the cloud overlaps it.
                 DrawCloud(g, center, size * 0.78f);
             }
-            else if (partialSun)
+            else if (isSunny)
             {
                 DrawSun(g, center, size * 0.42f);
             }

@@ -301,7 +301,7 @@ namespace DesktopMediaPlayer
         // 気象庁の予報 forecast/{officeCode}.json を取得して、
         // 今日の天気・降水確率・気温と3日分の予報を WeatherSnapshot に詰め替えて返す。
         // preferredAreaCode が null か見つからない場合は先頭 area を採用する。
-        public static async System.Threading.Tasks.Task<WeatherSnapshot> FetchWeatherAsync(
+        public static async Task<WeatherSnapshot> FetchWeatherAsync(
             string officeCode,
             string preferredAreaCode,
             string displayAreaName,
@@ -367,8 +367,7 @@ namespace DesktopMediaPlayer
                         // The weekly temperatures always come from the first area, regardless of
                         // preferredAreaCode.
                         var tMin = areas?[0]?["tempsMin"] as JArray;
-                        var tMaxRaw = areas?[0]?["tempsMax"];
-                        var tMax = tMaxRaw as JArray;
+                        var tMax = areas?[0]?["tempsMax"] as JArray;
                         // The arrays are replaced only when the series has either of them. A later
                         // series with temperatures therefore overrides an earlier one, while the
                         // scalar min/max keep the first non-empty value found.
@@ -424,7 +423,7 @@ namespace DesktopMediaPlayer
                 Pop = pop,
                 TempMin = tempMin,
                 TempMax = tempMax,
-                FetchedAt = System.DateTime.Now,
+                FetchedAt = DateTime.Now,
                 Days = days,
                 CurrentTemp = currentTemp,
             };
