@@ -96,9 +96,8 @@ namespace DesktopMediaPlayer
             }
             else
             {
-                // The trial length shown here is fixed at 15 in the text, independent of whatever
-                // daysLeft is computed from.
-                statusText = $"試用期間（{15}日間）が終了しました。\r\n"
+                // The trial length shown is the one daysLeft counts down from.
+                statusText = $"試用期間（{LicenseManager.TrialDays}日間）が終了しました。\r\n"
                            + "引き続きご利用いただくには解除キーワードを入力してください。";
             }
 

@@ -39,10 +39,10 @@ namespace DesktopMediaPlayer
             int slotW = (w - inset * 2 - gap) / 2;
             int slotH = (bottomRef - inset * 2 - gap) / 2;   // 上余白inset・セル間gap・底余白insetで3つの隙間を等間隔に
 
-            _slotLabels = new Label[4];
-            _slotBounds = new Rectangle[4];
+            _slotLabels = new Label[MemoStore.SlotCount];
+            _slotBounds = new Rectangle[MemoStore.SlotCount];
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MemoStore.SlotCount; i++)
             {
                 int col = i % 2;
                 int row = i / 2;
