@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace DesktopMediaPlayer;
 
-/// <summary>カレンダーの日マスをクリックした時の「予定を追加」ダイアログ（6枚目#3）。</summary>
+/// <summary>カレンダーの日マスをクリックした時の「予定を追加」ダイアログ。</summary>
 internal sealed class CalendarAddEventDialog : Form
 {
     readonly float _dpiScale;

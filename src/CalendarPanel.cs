@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace DesktopMediaPlayer;
 
 /// <summary>
-/// 常時表示カレンダー（5枚目）。無駄のないレイアウトで、
+/// 常時表示カレンダー。無駄のないレイアウトで、
 /// 42日マス + 当日スケジュール欄。下端の空間保持帯（_bottomSafeMargin）には何も描かない。
 /// </summary>
 internal sealed class CalendarPanel : Panel
@@ -42,12 +42,12 @@ internal sealed class CalendarPanel : Panel
         int h = Math.Max(Height, 1);
 
         // Margin scales with width but stays 8 to 22 px, e.g. 1100 px wide gives 20.
-        int outerMargin = Clamp(w / 55, 8, 22);           // 6枚目#1: 端のマージン縮小
+        int outerMargin = Clamp(w / 55, 8, 22);           // 端のマージン縮小
         int innerW = w - outerMargin * 2;
         // The bottom reserved band is removed from the usable height so no control is placed in
         // it.
         int innerH = h - outerMargin * 2 - _bottomSafeMargin;
-        int spacing = Clamp(innerH / 110, 2, 6);          // 6枚目#1: マスと文字の間隔縮小
+        int spacing = Clamp(innerH / 110, 2, 6);          // マスと文字の間隔縮小
 
         // Header, weekday row, grid and schedule header take 7%, 4.5%, 50% and 6% of the height;
         // the schedule list gets the rest minus four gaps, at least 1 px.
@@ -92,7 +92,7 @@ internal sealed class CalendarPanel : Panel
         }
 
         int gridCellH = Math.Max(gridH / 6, 1);
-        int dayFontPreferredPt = 48; // 6枚目#1: マスを広げた分だけ上限を引き上げ（高さで切り下げ）
+        int dayFontPreferredPt = 48; // マスを広げた分だけ上限を引き上げ（高さで切り下げ）
         // Two-line sample matches the cell text (day number, then event mark), so the fitted font
         // leaves room for both lines.
         string dayFontSample = "30\n○";
@@ -158,7 +158,7 @@ internal sealed class CalendarPanel : Panel
         _scheduleAreaBounds = new Rectangle(outerMargin, scheduleTop, innerW, scheduleRowsTop - scheduleTop);
     }
 
-    /// <summary>現在日時でカレンダー表示を更新（5枚目）。scheduleDate指定時はその日の予定欄（6枚目#4）。</summary>
+    /// <summary>現在日時でカレンダー表示を更新。scheduleDate指定時はその日の予定欄。</summary>
     public void ApplyDisplay(DateTime? scheduleDate = null)
     {
         var now = DateTime.Today;
@@ -183,7 +183,7 @@ internal sealed class CalendarPanel : Panel
             bool isToday = cellDate == now;
 
             var lbl = _dayLabels[i];
-            lbl.Tag = cellDate;  // マスのクリック判定用（6枚目#3）
+            lbl.Tag = cellDate;  // マスのクリック判定用
             // Spillover days from adjacent months never show a mark, since only this month's dates
             // are fetched.
             bool hasEvent = datesWithEvents.Contains(cellDate.Date);
@@ -207,7 +207,7 @@ internal sealed class CalendarPanel : Panel
             }
         }
 
-        // スケジュール欄（6枚目#4）：指定日（未指定なら今日）の予定を表示する
+        // スケジュール欄：指定日（未指定なら今日）の予定を表示する
         var targetDate = scheduleDate ?? now;
         // The header says today's schedule only when the target is today; otherwise it shows the
         // date.
@@ -232,7 +232,7 @@ internal sealed class CalendarPanel : Panel
     }
 
     /// <summary>パネルローカル座標のクリックが日マスならその日、当日スケジュール欄なら今日を返す。
-    /// それ以外はnull（6枚目#3）。</summary>
+    /// それ以外はnull。</summary>
     public DateTime? HitTestDate(Point panelPoint)
     {
         foreach (var cell in _dayLabels)
